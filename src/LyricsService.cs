@@ -27,7 +27,7 @@ public class LyricsService
     {
         var client = new HttpClient
         {
-            BaseAddress = new Uri("https://lrclib.net/"),
+            BaseAddress = new Uri(Environment.GetEnvironmentVariable("OTOCIC_LRCLIB_URL") ?? "https://lrclib.net/"),
             Timeout = TimeSpan.FromSeconds(10),
         };
         client.DefaultRequestHeaders.UserAgent.ParseAdd(

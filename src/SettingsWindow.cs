@@ -4,6 +4,7 @@
  * One window with a sidebar.  The "About" group has its own panel in the
  * sidebar.
  */
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;

@@ -49,7 +49,7 @@ namespace Otocic
 
             // Shown without activation at the offscreen position so it never takes focus from the
             // user.
-            var island = new IslandWindow(s, snapshotMode: true) { Left = OffScreen, Top = OffScreen, ShowActivated = false };
+            var island = new IslandWindow(s, demo: true) { Left = OffScreen, Top = OffScreen, ShowActivated = false };
             ((Grid)island.Content).Background = backdrop;
             island.Show();
             // Gives the window time to finish its first layout and render before the first shot.
