@@ -29,7 +29,12 @@ public static class Installer
     public static string Install()
     {
         var source = AppContext.BaseDirectory;
-        foreach (var file in Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories))
+        // A single-file build is the program file alone, which may lie among other downloads;
+        // otherwise the program is its whole folder.
+        IEnumerable<string> files = typeof(Installer).Assembly.Location.Length == 0
+            ? [ProgramFile]
+            : Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories);
+        foreach (var file in files)
         {
             var target = Path.Combine(InstallFolder, Path.GetRelativePath(source, file));
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);

@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using System.Text;
 using System.Windows;
 using System.Windows.Interop;
 
@@ -68,6 +69,9 @@ public static class Native
     [DllImport("user32.dll")]
     static extern IntPtr GetShellWindow();
 
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+    static extern int GetClassName(IntPtr hWnd, StringBuilder name, int max);
+
     [DllImport("user32.dll")]
     static extern bool GetWindowRect(IntPtr hWnd, out RECT rect);
 
@@ -114,6 +118,9 @@ public static class Native
     {
         var fg = GetForegroundWindow();
         if (fg == IntPtr.Zero || fg == GetDesktopWindow() || fg == GetShellWindow()) return false;
+        // The wallpaper layer behind the desktop icons is part of the desktop too.
+        var cls = new StringBuilder(32);
+        if (GetClassName(fg, cls, cls.Capacity) > 0 && cls.ToString() == "WorkerW") return false;
         if (!GetWindowRect(fg, out var r)) return false;
 
         var info = new MONITORINFO { cbSize = Marshal.SizeOf<MONITORINFO>() };

@@ -11,7 +11,7 @@ public class PreviewChatService : IChatService
         // A short pause, so the "…" bubble shows as it would while a real model answers.
         await Task.Delay(700, cancel);
         var last = history.Last(m => m.FromUser).Text;
-        return $"Napisao si: „{last}“. Ovo je samo pregled chata — prave odgovore dobit ćeš kad "
-            + "upišeš Anthropic API ključ u Postavke → Claude chat.";
+        return $"Tvoja poruka: „{last}“. Ovo je samo pregled chata: pravi odgovori stižu kad se u "
+            + "Postavke → Claude chat bude mogao upisati Anthropic API ključ.";
     }
 }
