@@ -15,6 +15,9 @@ public class Settings
 
     static string FilePath => Path.Combine(Folder, "settings.json");
 
+    // One options instance, so its serialization metadata is built once, not on every save.
+    static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
+
     public bool AllowMedia { get; set; }
     public bool AllowLyrics { get; set; }
     public bool PermissionsAsked { get; set; }
@@ -67,6 +70,6 @@ public class Settings
         Changed?.Invoke();
         if (ReadOnly) return;
         Directory.CreateDirectory(Folder);
-        File.WriteAllText(FilePath, JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true }));
+        File.WriteAllText(FilePath, JsonSerializer.Serialize(this, Json));
     }
 }
