@@ -538,8 +538,10 @@ public partial class IslandWindow : Window
         {
             var lines = await _lyrics.GetAsync(m.Artist, m.Title, m.Duration);
             // The result is applied only if no other track's load has changed _lyricsKey during
-            // the await. Otherwise lines from a previous song could appear under the current one.
-            if (_lyricsKey == m.Key) _lines = lines;
+            // the await and the track is still the current one. Otherwise lines from a previous
+            // song could appear under the current one; clearing the key loads the current track's.
+            if (_lyricsKey == m.Key && _m?.Key == m.Key) _lines = lines;
+            else _lyricsKey = null;
         }
         finally { _lyricsLoading = false; }
         UpdateMediaUi();
