@@ -333,7 +333,7 @@ public partial class SettingsWindow : Window
         // The card is drawn as chosen when NotchStyle equals its value. The Classic card is also
         // drawn as chosen when the Classic flag is set and NotchStyle is not "Floating", so a
         // Classic flag can still mark that card when NotchStyle holds neither value.
-        bool isFloating = _s.NotchStyle == value || (value == "Classic" && _s.Classic && _s.NotchStyle != "Floating");
+        bool chosen = _s.NotchStyle == value || (value == "Classic" && _s.Classic && _s.NotchStyle != "Floating");
         bool hung = value == "Classic";
 
         // ClipToBounds keeps the rounded background and the notch inside the 92 px preview.
@@ -370,7 +370,7 @@ public partial class SettingsWindow : Window
         text.Children.Add(new TextBlock { Text = title, FontSize = 14, FontWeight = FontWeights.SemiBold });
         text.Children.Add(new TextBlock { Text = description, FontSize = 12, Foreground = UiKit.Muted });
         caption.Children.Add(text);
-        if (isFloating)
+        if (chosen)
         {
             var tick = new Border
             {
@@ -396,7 +396,7 @@ public partial class SettingsWindow : Window
             CornerRadius = new CornerRadius(14), BorderThickness = new Thickness(2),
             Cursor = Cursors.Hand, Background = UiKit.Brush("#232327"),
         };
-        if (isFloating) card.SetResourceReference(Border.BorderBrushProperty, "AccentBrush");
+        if (chosen) card.SetResourceReference(Border.BorderBrushProperty, "AccentBrush");
         else card.BorderBrush = UiKit.Brush("#2E2E33");
 
         // The whole page is rebuilt after the change so that the tick and accent border move to
