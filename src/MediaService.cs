@@ -25,12 +25,12 @@ public class MediaService
     {
         GlobalSystemMediaTransportControlsSession? session = await SessionAsync();
         if (session == null)
-            {
+        {
             return null;
         }
         GlobalSystemMediaTransportControlsSessionMediaProperties? info = await session.TryGetMediaPropertiesAsync();
         if (info == null || string.IsNullOrWhiteSpace(info.Title))
-            {
+        {
             return null;
         }
         GlobalSystemMediaTransportControlsSessionPlaybackInfo? playback = session.GetPlaybackInfo();
@@ -41,7 +41,7 @@ public class MediaService
         // LastUpdatedTime is only trusted when its year is after 2000, so a default or unset stamp
         // never adds decades of elapsed time to the position.
         if (playing && timeline.LastUpdatedTime.Year > 2000)
-            {
+        {
             // The reported position is a snapshot from LastUpdatedTime, so while playing the time
             // since then is added to estimate where playback is now.
             position += DateTimeOffset.Now - timeline.LastUpdatedTime;
@@ -50,7 +50,7 @@ public class MediaService
         // its try count are reset.
         string key = info.Artist + "|" + info.Title;
         if (key != _artKey)
-            {
+        {
             _artKey = key;
             _art = null;
             _artTries = 0;
@@ -58,7 +58,7 @@ public class MediaService
         // A failed load leaves _art null, so loading is tried again on later calls, at most five
         // times per song.
         if (_art == null && info.Thumbnail != null && _artTries < 5)
-            {
+        {
             _artTries++;
             _art = await LoadArtAsync(info.Thumbnail);
         }
