@@ -617,7 +617,7 @@ public partial class IslandWindow : Window
         // The lookup position is moved 250 ms ahead, one timer tick, so each line appears slightly
         // before it is sung. FindLastIndex assumes the lines are sorted by time; before the first
         // line, i is -1 and "♪" is shown.
-        var pos = _m.LivePosition + TimeSpan.FromMilliseconds(250); // vidi se prije pjevanja
+        var pos = _m.LivePosition + _tick.Interval; // vidi se prije pjevanja
         int i = _lines.FindLastIndex(l => l.Time <= pos);
         string now = i >= 0 && _lines[i].Text.Length > 0 ? _lines[i].Text : "♪";
         string next = i + 1 < _lines.Count ? _lines[i + 1].Text : "";
